@@ -98,6 +98,12 @@ namespace watcher
 			// This call is required by the Windows.Forms Designer.
 			InitializeComponent();
 		}
+
+		// The main entry point for the process
+		static void Main()
+		{
+			System.ServiceProcess.ServiceBase.Run(new Service1());
+		}
 		
 		protected override void Dispose(bool disposing)
 		{
@@ -134,9 +140,7 @@ namespace watcher
 
 		protected override void OnStart(string[] args)
 		{
-			ProcessModule node;
-			node = Process.GetCurrentProcess().MainModule;
-			string ConfigurationFilePath = node.FileName;
+			string ConfigurationFilePath = System.Reflection.Assembly.GetExecutingAssembly().Location;
 			ConfigurationFilePath = ConfigurationFilePath.Replace("watcher.exe", "adwatcher.xml");
 			// Load Settings-
 			XMLLoadSettings(ConfigurationFilePath, "//adwatcher/configSections");
