@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Xml;
-using watcher;
 using Xunit;
 
 
@@ -17,7 +16,6 @@ namespace watcher.Tests
 	{
 		#region Variables
 		private static readonly string settingsFile = typeof(Service1).Assembly.Location.Replace("watcher.exe", "adwatcher.xml");
-		private static readonly string runDir = Environment.GetEnvironmentVariable("ADWATCHER_RUN") ?? "/tmp/adwatcher";
 		private static readonly string eventLogDir = Path.Combine(Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE").Substring("local:".Length), "Application");
 		private readonly string originalSettings = File.ReadAllText(settingsFile);
 		private readonly string[] oldEntries;
@@ -73,15 +71,17 @@ namespace watcher.Tests
 			Assert.Equal(0, Run("ldapmodify", "-x -H ldap://localhost:3890 -D cn=admin,dc=example,dc=com -w secret", change).Item1);
 		}
 
-		private static string LastLogon(string userName)
+		// The %days% and %lastlogon% part of a message, from the account's lastLogon
+		private static string Idle(string userName)
 		{
 			string line = Ldap("(sAMAccountName=" + userName + ")").Split('\n').First(l => l.StartsWith("lastLogon: "));
-			return DateTime.FromFileTime(Convert.ToInt64(line.Substring("lastLogon: ".Length))).ToString();
+			DateTime lastLogon = DateTime.FromFileTime(Convert.ToInt64(line.Substring("lastLogon: ".Length)));
+			return "for " + Math.Floor((DateTime.Now - lastLogon).TotalDays) + " days, last logon " + lastLogon + ".";
 		}
 
 		private static string[] Mails()
 		{
-			string dir = Path.Combine(runDir, "mail", "new");
+			string dir = "/tmp/adwatcher/mail/new";
 			return Directory.Exists(dir) ? Directory.GetFiles(dir).Select(File.ReadAllText).ToArray() : new string[0];
 		}
 
@@ -131,12 +131,11 @@ namespace watcher.Tests
 		[InlineData("false", "514")]
 		public void IdleUsersAreDisabledAndMailed(string notloged, string newhireControl)
 		{
-			string lastLogon = LastLogon("olduser");
-			string days = Math.Floor((DateTime.Now - DateTime.Parse(lastLogon)).TotalDays).ToString();
+			string idle = Idle("olduser");
 			Start("disableAccount", "notloged", notloged);
 			Pass();
 
-			string body = "The account olduser was disabled: no logon for " + days + " days, last logon " + lastLogon + ".";
+			string body = "The account olduser was disabled: no logon " + idle;
 			Assert.Contains("userAccountControl: 514", Ldap("(sAMAccountName=olduser)"));
 			Assert.Contains(body, EventLogEntries());
 			Assert.Contains(Mails(), m => m.Contains("To: admin@example.com, helpdesk@example.com") && m.Contains("Subject: Account olduser is disabled") && m.Contains(body));
@@ -174,12 +173,11 @@ namespace watcher.Tests
 		[InlineData("2", "")]
 		public void IdleComputerIsDisabledOrDeleted(string type, string oldComputer)
 		{
-			string lastLogon = LastLogon("PC-OLD$");
-			string days = Math.Floor((DateTime.Now - DateTime.Parse(lastLogon)).TotalDays).ToString();
+			string idle = Idle("PC-OLD$");
 			Start("computerAccount", "type", type);
 			Pass();
 
-			string body = "The computer PC-OLD$ has not logged on for " + days + " days, last logon " + lastLogon + ".";
+			string body = "The computer PC-OLD$ has not logged on " + idle;
 			Assert.Equal(oldComputer, Ldap("(sAMAccountName=PC-OLD$)").Split('\n').FirstOrDefault(l => l.StartsWith("userAccountControl")) ?? "");
 			Assert.Contains(body, EventLogEntries());
 			Assert.Contains(Mails(), m => m.Contains("Subject: Computer PC-OLD$ is idle") && m.Contains(body));
