@@ -81,8 +81,7 @@ namespace watcher.Tests
 
 		private static string[] Mails()
 		{
-			string dir = "/tmp/adwatcher/mail/new";
-			return Directory.Exists(dir) ? Directory.GetFiles(dir).Select(File.ReadAllText).ToArray() : new string[0];
+			return Directory.GetFiles("/tmp/adwatcher/mail/new").Select(File.ReadAllText).ToArray();
 		}
 
 		private string[] EventLogEntries()
