@@ -424,22 +424,30 @@ namespace watcher
 		private void timer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
 		{
 			timer.Stop();
-			using (SearchResultCollection results = adSupport.SearchObjectAD())
+			try
 			{
-				foreach (SearchResult result in results)
+				using (SearchResultCollection results = adSupport.SearchObjectAD())
 				{
-					switch(adSupport.GetsAMAccountType(result))
+					foreach (SearchResult result in results)
 					{
-						case 805306368:
-							sAMAccountUser(result);
-							break;
-						case 805306369:
-							sComputerAccount(result);
-							break;
+						switch(adSupport.GetsAMAccountType(result))
+						{
+							case 805306368:
+								sAMAccountUser(result);
+								break;
+							case 805306369:
+								sComputerAccount(result);
+								break;
+						}
 					}
 				}
+				firstTime = false;
 			}
-			firstTime = false;
+			catch (Exception excep)
+			{
+				// Domain not reached: try again on the next pass
+				EventLog.WriteEntry(excep.Message);
+			}
 			timer.Start();
 		}
 
@@ -468,10 +476,10 @@ namespace watcher
 
 							string expirationDate = null;
 							string[] expiration = new String[2];
-							char[] splitter = {','};
+							char[] splitter = {',', '.'};
 							expiration = ts.TotalDays.ToString().Split(splitter);
 							expirationDate = logonDateTime.ToString();
-							if(logonDateTime.ToString() == "1601-01-01 01:00:00")
+							if(adSupport.isLogedToDomain(logonDateTime, userName) == false)
 							{
 								expiration[0] = "N/A";
 								expirationDate = "N/A";
@@ -508,7 +516,7 @@ namespace watcher
 									adSupport.DisableAccount(userName);
 								}
 							}
-							else if(logonDateTime.ToString() != "1601-01-01 01:00:00" )
+							else if(adSupport.isLogedToDomain(logonDateTime, userName) == true)
 							{
 								if(disabledExclude == true)
 								{
@@ -1054,7 +1062,7 @@ namespace watcher
 			System.IO.FileStream fsIn = new System.IO.FileStream(fileIn,
 				System.IO.FileMode.Open, System.IO.FileAccess.Read);
 			System.IO.FileStream fsOut = new System.IO.FileStream(fileOut,
-				System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
+				System.IO.FileMode.Create, System.IO.FileAccess.Write);
 		
 			// Then we are going to derive a Key and an IV from the
 			// Password and create an algorithm 
@@ -1221,7 +1229,7 @@ namespace watcher
 			System.IO.FileStream fsIn = new System.IO.FileStream(fileIn,
 				System.IO.FileMode.Open, System.IO.FileAccess.Read);
 			System.IO.FileStream fsOut = new System.IO.FileStream(fileOut,
-				System.IO.FileMode.OpenOrCreate, System.IO.FileAccess.Write);
+				System.IO.FileMode.Create, System.IO.FileAccess.Write);
 		
 			// Then we are going to derive a Key and an IV from
 			// the Password and create an algorithm 

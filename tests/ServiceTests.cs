@@ -1,8 +1,10 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using System.Xml;
 using Xunit;
 
@@ -11,13 +13,14 @@ namespace watcher.Tests
 {
 	// Each test starts the stand-ins of stubs/ afresh, then runs Service1 on the
 	// adwatcher.xml beside watcher.exe: OnStart, then its timer handler for each pass.
-	// Needs TZ=CET, LANG=sv_SE.UTF-8 and MONO_EVENTLOG_TYPE=local:DIR (README).
+	// Needs MONO_EVENTLOG_TYPE=local:DIR (README).
 	public class ServiceTests : IDisposable
 	{
 		#region Variables
 		private static readonly string settingsFile = typeof(Service1).Assembly.Location.Replace("watcher.exe", "adwatcher.xml");
 		private static readonly string eventLogDir = Path.Combine(Environment.GetEnvironmentVariable("MONO_EVENTLOG_TYPE").Substring("local:".Length), "Application");
 		private readonly string originalSettings = File.ReadAllText(settingsFile);
+		private readonly CultureInfo originalCulture = Thread.CurrentThread.CurrentCulture;
 		private readonly string[] oldEntries;
 		private Service1 service;
 		#endregion
@@ -39,9 +42,10 @@ namespace watcher.Tests
 		{
 			if (service != null)
 			{
-				((System.Timers.Timer)typeof(Service1).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service)).Stop();
+				Timer().Stop();
 			}
 			File.WriteAllText(settingsFile, originalSettings);
+			Thread.CurrentThread.CurrentCulture = originalCulture;
 		}
 
 		private static Tuple<int, string> Run(string fileName, string arguments, string input)
@@ -114,6 +118,11 @@ namespace watcher.Tests
 		{
 			Invoke("timer_Elapsed", new object[] { null, null });
 		}
+
+		private System.Timers.Timer Timer()
+		{
+			return (System.Timers.Timer)typeof(Service1).GetField("timer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(service);
+		}
 		#endregion
 
 		[Fact]
@@ -125,11 +134,25 @@ namespace watcher.Tests
 			Assert.Equal("Active Directory Watcher Stoped", EventLogEntries().Last());
 		}
 
-		[Theory]
-		[InlineData("true", "512")]
-		[InlineData("false", "514")]
-		public void IdleUsersAreDisabledAndMailed(string notloged, string newhireControl)
+		[Fact]
+		public void WatchingGoesOnWhenTheDomainIsDown()
 		{
+			Start(null, null, null);
+			Assert.Equal(0, Run("bash", "-c \"kill $(cat /tmp/adwatcher/slapd.pid); while [ -e /tmp/adwatcher/slapd.pid ]; do sleep 0.1; done\"", null).Item1);
+			Pass();
+
+			Assert.Equal(2, EventLogEntries().Length);
+			Assert.True(Timer().Enabled);
+		}
+
+		[Theory]
+		[InlineData("sv-SE", "true", "512")]
+		[InlineData("sv-SE", "false", "514")]
+		// Never and the days read the same in a culture with other dates and a decimal point
+		[InlineData("en-US", "true", "512")]
+		public void IdleUsersAreDisabledAndMailed(string culture, string notloged, string newhireControl)
+		{
+			Thread.CurrentThread.CurrentCulture = new CultureInfo(culture);
 			string idle = Idle("olduser");
 			Start("disableAccount", "notloged", notloged);
 			Pass();
