@@ -99,42 +99,34 @@ namespace watcher
 		#endregion
 
 		#region Account Changes
-		// Values are written as strings, as LDAP takes them
+		// Values are written as strings, as LDAP takes them. The entries are not
+		// disposed: under Mono, closing their connection just after a change races its reader
 		public void DisableAccount(string userName)
 		{
 			SearchResult result = FindAccount(userName);
-			using (DirectoryEntry entry = result.GetDirectoryEntry())
-			{
-				entry.Properties["userAccountControl"].Value = (GetValue(result, "userAccountControl") | 0x2).ToString();
-				entry.CommitChanges();
-			}
+			DirectoryEntry entry = result.GetDirectoryEntry();
+			entry.Properties["userAccountControl"].Value = (GetValue(result, "userAccountControl") | 0x2).ToString();
+			entry.CommitChanges();
 		}
 
 		public bool UnlockAccount(string userName)
 		{
-			using (DirectoryEntry entry = FindAccount(userName).GetDirectoryEntry())
-			{
-				entry.Properties["lockoutTime"].Value = "0";
-				entry.CommitChanges();
-			}
+			DirectoryEntry entry = FindAccount(userName).GetDirectoryEntry();
+			entry.Properties["lockoutTime"].Value = "0";
+			entry.CommitChanges();
 			return true;
 		}
 
 		public void ChangePassword(string userName, string password)
 		{
-			using (DirectoryEntry entry = FindAccount(userName).GetDirectoryEntry())
-			{
-				entry.Properties["userPassword"].Value = password;
-				entry.CommitChanges();
-			}
+			DirectoryEntry entry = FindAccount(userName).GetDirectoryEntry();
+			entry.Properties["userPassword"].Value = password;
+			entry.CommitChanges();
 		}
 
 		public void DeleteObject(string userName)
 		{
-			using (DirectoryEntry entry = FindAccount(userName).GetDirectoryEntry())
-			{
-				entry.DeleteTree();
-			}
+			FindAccount(userName).GetDirectoryEntry().DeleteTree();
 		}
 		#endregion
 	}
