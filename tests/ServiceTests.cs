@@ -28,7 +28,7 @@ namespace watcher.Tests
 		#region Helpers
 		public ServiceTests()
 		{
-			string top = AppDomain.CurrentDomain.BaseDirectory;
+			string top = Path.GetDirectoryName(settingsFile);
 			while (Directory.Exists(Path.Combine(top, "stubs")) == false)
 			{
 				top = Path.GetDirectoryName(top.TrimEnd('/'));
