@@ -124,9 +124,9 @@ namespace watcher
 			entry.CommitChanges();
 		}
 
-		public void DeleteObject(string userName)
+		public void DeleteObject(string computerName)
 		{
-			FindAccount(userName).GetDirectoryEntry().DeleteTree();
+			FindAccount(computerName).GetDirectoryEntry().DeleteTree();
 		}
 		#endregion
 	}

@@ -775,14 +775,14 @@ namespace watcher
 		#endregion
 		#region SendMail
 		
-		private void MessageComputer(string userName, string _msgComputerBody)
+		private void MessageComputer(string computerName, string _msgComputerBody)
 		{
 			MailMessage mailMsg = new MailMessage();
 			foreach (string mailTo in addressBook)
 			{
 				mailMsg.To.Add(mailTo);
 			}
-			mailMsg.Subject = msgComputerSubject.Replace("%computername%",userName);
+			mailMsg.Subject = msgComputerSubject.Replace("%computername%",computerName);
 			mailMsg.From = new MailAddress(mailAddress, mailAccount);
 			mailMsg.Body = _msgComputerBody;
 				
