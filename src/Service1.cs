@@ -192,7 +192,7 @@ namespace watcher
 							if(accountResetPassword == true)
 							{
 								accountResetType = Convert.ToInt32(node.Attributes["type"].InnerText);
-								if(accountResetType == (int)1)
+								if(accountResetType == 1)
 								{
 									accountPassword = EncDec.Decrypt(node.Attributes["password"].InnerText, "KEY_PLACEHOLDER");
 								}
